@@ -460,6 +460,7 @@ internal static class Program {
                 Cfg c = new Cfg(); c.name = su.tName.Text.Trim(); c.server = server.TrimEnd('/');
                 c.token = token; c.a4Token = a4; c.windowsPrinter = SelectedPrinter(su);
                 c.intervalMs = init != null ? init.intervalMs : 2000; c.drawerCmd = cmd; SetAutostart(su.chkAuto.Checked);
+                if (init != null) { c.archivar = init.archivar; c.archivo = init.archivo; c.insecureTls = init.insecureTls; }
                 return c;
             }
         } finally { if (f != null) f.Dispose(); }
