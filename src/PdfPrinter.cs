@@ -79,7 +79,8 @@ namespace LandeTix {
         pd.DocumentName = string.IsNullOrEmpty(titulo) ? "CybeRio" : titulo;
         // Sense pantalla de progrés.
         pd.PrintController = new StandardPrintController();
-        if (!string.IsNullOrEmpty(printer)) { pd.PrinterSettings.PrinterName = printer; }
+        // Mono, amb un nom que CUPS no coneix, falla aquí en lloc de deixar IsValid a fals.
+        if (!string.IsNullOrEmpty(printer)) { try { pd.PrinterSettings.PrinterName = printer; } catch (NullReferenceException) { } }
         if (!pd.PrinterSettings.IsValid) { throw new Exception("la impressora «" + printer + "» no existeix en aquest PC"); }
         if (printToFile != null) {
           pd.PrinterSettings.PrintToFile = true;
