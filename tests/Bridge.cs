@@ -57,6 +57,8 @@ sealed class Printer : IDisposable {
     readonly List<byte[]> jobs = new();
     public readonly int Port;
     public Printer(int port = 0) {
+        // el dispositiu d'una cua de CUPS no rep les feines que hi hagin quedat d'abans
+        if (port != 0) Process.Start("cancel", "-a").WaitForExit();
         listener = new TcpListener(IPAddress.Loopback, port); listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         Task.Run(async () => {
@@ -67,7 +69,7 @@ sealed class Printer : IDisposable {
             }
         });
     }
-    // Les feines rebudes quan n'hi ha una que compleix «match» (CUPS pot portar-ne d'anteriors).
+    // Les feines rebudes que compleixen «match», quan n'hi ha «count».
     public List<byte[]> WaitFor(Func<byte[], bool> match, int count = 1, int seconds = 40) {
         DateTime end = DateTime.Now.AddSeconds(seconds);
         lock (jobs) {
