@@ -35,7 +35,7 @@ static class StubServer {
             if (q["t"] != token) { Json(cx, "{\"ok\":false}"); return; }
             string cua = Path.Combine(dir, "tiquets");
             switch (post + action) {
-                case "GET ": Json(cx, "{\"ok\":true,\"tickets\":[" + string.Join(",", Queued(cua).Select(File.ReadAllText)) + "]}"); return;
+                case "GET ": Json(cx, Queued("tickets", cua)); return;
                 case "POST ack":
                     foreach (object id in (object[])Parse(body)["ids"]) File.Delete(Path.Combine(cua, Convert.ToInt32(id) + ".json"));
                     Json(cx, "{\"ok\":true}"); return;
@@ -45,7 +45,7 @@ static class StubServer {
             string cua = Path.Combine(dir, "a4");
             switch (post + action) {
                 case "POST hello": File.WriteAllText(Path.Combine(dir, "hello.json"), body); Json(cx, "{\"ok\":true}"); return;
-                case "GET ": Json(cx, "{\"ok\":true,\"jobs\":[" + string.Join(",", Queued(cua).Select(File.ReadAllText)) + "]}"); return;
+                case "GET ": Json(cx, Queued("jobs", cua)); return;
                 case "GET file": {
                     string f = Path.Combine(cua, int.Parse(q["id"]) + ".bin");
                     if (File.Exists(f)) { Send(cx, 200, "application/octet-stream", File.ReadAllBytes(f)); return; }
@@ -62,8 +62,11 @@ static class StubServer {
         Send(cx, 404, "text/plain", Encoding.UTF8.GetBytes("no hi és"));
     }
 
-    // els <id>.json d'una cua, per ordre d'id
-    static IEnumerable<string> Queued(string cua) { return Directory.GetFiles(cua, "*.json").OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f))); }
+    // {"ok":true,"<camp>":[...]} amb els <id>.json d'una cua, per ordre d'id
+    static string Queued(string camp, string cua) {
+        var files = Directory.GetFiles(cua, "*.json").OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f)));
+        return "{\"ok\":true,\"" + camp + "\":[" + string.Join(",", files.Select(File.ReadAllText)) + "]}";
+    }
     static Dictionary<string, object> Parse(string json) { return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(json); }
     static void Json(HttpListenerContext cx, string json) { Send(cx, 200, "application/json", Encoding.UTF8.GetBytes(json)); }
     static void Send(HttpListenerContext cx, int code, string type, byte[] data) {
