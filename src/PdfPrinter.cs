@@ -52,6 +52,7 @@ namespace LandeTix {
       Wait(reader.LoadAsync((uint)len));
       byte[] buffer = new byte[len];
       reader.ReadBytes(buffer);
+      reader.Dispose(); stream.Dispose();
       return Image.FromStream(new MemoryStream(buffer));
     }
 

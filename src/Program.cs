@@ -34,6 +34,7 @@ internal static class Program {
     class DOCINFOW { [MarshalAs(UnmanagedType.LPWStr)] public string pDocName; [MarshalAs(UnmanagedType.LPWStr)] public string pOutputFile; [MarshalAs(UnmanagedType.LPWStr)] public string pDataType; }
     [DllImport("kernel32.dll")]
     static extern bool AttachConsole(int pid);
+    [DllImport("user32.dll")] static extern bool DestroyIcon(IntPtr h);
     [DllImport("winspool.Drv", EntryPoint = "OpenPrinterW", SetLastError = true, CharSet = CharSet.Unicode)] static extern bool OpenPrinter(string src, out IntPtr h, IntPtr pd);
     [DllImport("winspool.Drv", EntryPoint = "ClosePrinter", SetLastError = true)] static extern bool ClosePrinter(IntPtr h);
     [DllImport("winspool.Drv", EntryPoint = "StartDocPrinterW", SetLastError = true, CharSet = CharSet.Unicode)] static extern bool StartDocPrinter(IntPtr h, int level, [In, MarshalAs(UnmanagedType.LPStruct)] DOCINFOW di);
@@ -259,6 +260,7 @@ internal static class Program {
             c.insecureTls = d.ContainsKey("insecureTls") && d["insecureTls"] != null && Convert.ToBoolean(d["insecureTls"]);
             c.archivar = !d.ContainsKey("archivar") || d["archivar"] == null || Convert.ToBoolean(d["archivar"]);
             c.archivo = Str(d, "archivo");
+            c.verbose = d.ContainsKey("verbose") && d["verbose"] != null && Convert.ToBoolean(d["verbose"]);
             if (c.server == "" || (c.token == "" && c.a4Token == "")) return null;
             return c;
         } catch { return null; }
@@ -460,7 +462,7 @@ internal static class Program {
                 Cfg c = new Cfg(); c.name = su.tName.Text.Trim(); c.server = server.TrimEnd('/');
                 c.token = token; c.a4Token = a4; c.windowsPrinter = SelectedPrinter(su);
                 c.intervalMs = init != null ? init.intervalMs : 2000; c.drawerCmd = cmd; SetAutostart(su.chkAuto.Checked);
-                if (init != null) { c.archivar = init.archivar; c.archivo = init.archivo; c.insecureTls = init.insecureTls; }
+                if (init != null) { c.archivar = init.archivar; c.archivo = init.archivo; c.insecureTls = init.insecureTls; c.verbose = init.verbose; }
                 return c;
             }
         } finally { if (f != null) f.Dispose(); }
@@ -749,7 +751,7 @@ internal static class Program {
                 g.FillRectangle(accent, 23, 15, 3, 3);
             }
         }
-        return Icon.FromHandle(b.GetHicon());
+        IntPtr h = b.GetHicon(); Icon i = (Icon)Icon.FromHandle(h).Clone(); DestroyIcon(h); b.Dispose(); return i;
     }
 }
 

@@ -59,14 +59,16 @@ namespace Windows.Storage.Streams {
   public interface IRandomAccessStream { }
   internal sealed class InputAt : IInputStream { internal Stream stream; }
 
-  public sealed class InMemoryRandomAccessStream : IRandomAccessStream {
+  public sealed class InMemoryRandomAccessStream : IRandomAccessStream, IDisposable {
     internal readonly MemoryStream data = new MemoryStream();
+    public void Dispose() { data.Dispose(); }
     public ulong Size { get { return (ulong)data.Length; } }
     public IInputStream GetInputStreamAt(ulong position) { return new InputAt { stream = new MemoryStream(data.ToArray(), (int)position, (int)(data.Length - (long)position)) }; }
   }
 
-  public sealed class DataReader {
+  public sealed class DataReader : IDisposable {
     readonly Stream from; readonly MemoryStream loaded = new MemoryStream();
+    public void Dispose() { from.Dispose(); loaded.Dispose(); }
     public DataReader(IInputStream input) { from = ((InputAt)input).stream; }
     public IAsyncOperation<uint> LoadAsync(uint count) {
       return new Done<uint>(() => {
