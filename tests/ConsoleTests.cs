@@ -1,7 +1,7 @@
 using System.Text;
 using Xunit;
 
-// Les ordres de consola (../shared/JOBS.md, 1-6, 9, 10), amb les cues de CUPS «tiquets» (port 9100) i «a4» (port 9101).
+// Les ordres de consola, amb les cues de CUPS «tiquets» (port 9100) i «a4» (port 9101).
 public class ConsoleTests {
     static bool Contains(byte[] job, string text) => Bridge.Latin1.GetString(job).Contains(text);
 

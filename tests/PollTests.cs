@@ -2,7 +2,7 @@ using System.Text;
 using System.Text.Json;
 using Xunit;
 
-// Una passada pel servidor (--once) i el mode embegut (--embedded), contra el servidor substitut (JOBS.md, 7 i 8).
+// Una passada pel servidor (--once) i el mode embegut (--embedded), contra el servidor substitut.
 public class PollTests {
     static string B64(string s) => Convert.ToBase64String(Bridge.Latin1.GetBytes(s));
 

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Text;
 using Xunit;
 
-// El programa de la safata, sense arguments, sota Xvfb (JOBS.md, 11, 14 i 15), amb un HOME de prova:
+// El programa de la safata, sense arguments, sota Xvfb, amb un HOME de prova:
 // Mono hi posa la carpeta de dades locals (InstallDir) i el seu registre.
 public class TrayTests {
     static (string home, Dictionary<string, string> env, string installed) Home() {
