@@ -346,7 +346,7 @@ internal static class Program {
     static string Ascii(string s) {
         string d = s.Normalize(System.Text.NormalizationForm.FormD);
         StringBuilder o = new StringBuilder();
-        foreach (char c in d) if ((int)c < 128) o.Append(c);
+        foreach (char c in d) if (c < 128) o.Append(c);
         return o.ToString();
     }
 
@@ -519,7 +519,7 @@ internal static class Program {
             List<int> done = new List<int>();
             foreach (object o in tickets) {
                 var t = o as Dictionary<string, object>; if (t == null) continue;
-                int id = ToInt(t.ContainsKey("id") ? t["id"] : (object)0, 0);
+                int id = ToInt(t.ContainsKey("id") ? t["id"] : 0, 0);
                 bool b64 = t.ContainsKey("base64") && Convert.ToBoolean(t["base64"]);
                 string body = Str(t, "body");
                 byte[] bytes = b64 ? Convert.FromBase64String(body) : Encoding.GetEncoding(28591).GetBytes(body);
@@ -584,7 +584,7 @@ internal static class Program {
             int done = 0;
             foreach (object o in jobs ?? new object[0]) {
                 var j = o as Dictionary<string, object>; if (j == null) continue;
-                int id = ToInt(j.ContainsKey("id") ? j["id"] : (object)0, 0);
+                int id = ToInt(j.ContainsKey("id") ? j["id"] : 0, 0);
                 string imp = Str(j, "impresora"), err = "";
                 try {
                     byte[] bytes = HttpGetBytes(A4Url("file") + "&id=" + id);
